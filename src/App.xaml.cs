@@ -14,7 +14,15 @@ public partial class App : Application
     {
         var arguments = RestoreCommandLine.Parse(e.Args);
         var backupRoot = arguments.BackupRoot ?? RestorePaths.GetDefaultBackupRoot();
-        new Core.Services.NasConnectionService().EnsureConnectionForPath(backupRoot);
+        try
+        {
+            new Core.Services.NasConnectionService().EnsureConnectionForPath(backupRoot);
+        }
+        catch (Exception)
+        {
+            // The window's load connects again and shows the failure; a headless run then fails
+            // reading the manifest.
+        }
 
         if (arguments.Help)
         {

@@ -569,7 +569,7 @@ public partial class RestoreWindow : Window
             return;
         }
 
-        _nasConnections.EnsureConnectionForPath(_viewModel.BackupRoot);
+        // LoadPlanAsync reconnects inside its own error handling, so a failed connection is shown.
         await LoadPlanAsync();
     }
 
