@@ -89,7 +89,8 @@ public sealed class RestoreEngine
 
     public static string GetDefaultLocalRestoreRoot(string backupRoot)
     {
-        string folderName = Path.GetFileName(backupRoot.TrimEnd('\\', '/'));
+        // Splits on both separators, so a \\server\share path names its folder off Windows too.
+        string folderName = backupRoot.TrimEnd('\\', '/').Split('\\', '/')[^1];
         return Path.Combine(Path.GetTempPath(), "IAB Restore Cache", folderName);
     }
 
