@@ -60,11 +60,11 @@ public sealed class NasAccessCredentialStore
     }
 
     /// <summary>
-    /// The saved password in plain text, or null when none is saved.
+    /// The password of loaded settings in plain text, or null when none is saved.
     /// </summary>
-    internal string? LoadPassword()
+    internal static string? GetPassword(NasAccessSettings? settings)
     {
-        string? protectedPassword = Load()?.ProtectedPassword;
+        string? protectedPassword = settings?.ProtectedPassword;
         if (string.IsNullOrEmpty(protectedPassword))
         {
             return null;

@@ -23,8 +23,9 @@ public sealed class NasConnectionService
             return;
         }
 
-        string? username = _store.Load()?.Username;
-        string? password = _store.LoadPassword();
+        NasAccessSettings? settings = _store.Load();
+        string? username = settings?.Username;
+        string? password = NasAccessCredentialStore.GetPassword(settings);
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
         {
             return;
