@@ -569,7 +569,16 @@ public partial class RestoreWindow : Window
             return;
         }
 
-        // LoadPlanAsync reconnects inside its own error handling, so a failed connection is shown.
+        try
+        {
+            _nasConnections.EnsureConnectionForPath(_viewModel.BackupRoot);
+        }
+        catch (Exception exception)
+        {
+            MessageBox.Show(this, exception.Message, "NAS Access", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         await LoadPlanAsync();
     }
 
