@@ -53,6 +53,11 @@ public partial class RestoreWindow : Window
     /// ManifestOverride for both the preview and the restore.
     /// </summary>
     private BackupManifest? _activeManifest;
+    /// <summary>
+    /// Raised by each load; a load that finds it raised after an await was overtaken and drops its
+    /// results.
+    /// </summary>
+    private int _loadVersion;
 
     internal RestoreWindow(string backupRoot, RestoreCommandLine arguments)
     {
@@ -77,6 +82,7 @@ public partial class RestoreWindow : Window
             return;
         }
 
+        int loadVersion = ++_loadVersion;
         try
         {
             // The connection is made before the manifest read; any failure here lands in the catch
@@ -94,9 +100,19 @@ public partial class RestoreWindow : Window
             // BuildSelectedRestoreManifest reads, and _activeManifest must be set before
             // BuildOptions copies it.
             BackupManifest rootManifest = await _engine.LoadManifestAsync(_viewModel.BackupRoot);
+            if (loadVersion != _loadVersion)
+            {
+                return;
+            }
+
             ConfigureRestorePoints(rootManifest);
             _activeManifest = BuildSelectedRestoreManifest(rootManifest);
             RestoreRunResult preview = await _engine.PreviewAsync(BuildOptions(dryRun: true));
+            if (loadVersion != _loadVersion)
+            {
+                return;
+            }
+
             // Non-folders get key 0 and sort first, then items are ordered by the Kind enum value
             // and by name, ignoring case. For example, a file "b" comes before a folder "A".
             foreach (RestorePlanItem item in preview.Items
