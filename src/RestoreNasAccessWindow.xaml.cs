@@ -71,8 +71,8 @@ public partial class RestoreNasAccessWindow : Window
             return;
         }
 
-        // Enter closes the window without saving.
-        Close();
+        // Enter saves, whichever control has focus.
+        SaveButton_Click(sender, e);
         e.Handled = true;
     }
 }
