@@ -125,8 +125,8 @@ public sealed class RestoreEngine
             return rootManifest;
         }
 
-        ScheduledRestorePoint? latest = ScheduledBackupSetService.GetRestorePoints(backupRoot).MaxBy(point => point.StartedAt);
-        return (latest is null ? null : ScheduledBackupSetService.BuildRestoreManifest(backupRoot, latest.Id)) ?? rootManifest;
+        ScheduledSnapshot? latest = ScheduledBackupSetService.GetCompletedSnapshots(rootManifest).MaxBy(snapshot => snapshot.StartedAt);
+        return (latest is null ? null : ScheduledBackupSetService.BuildRestoreManifest(backupRoot, rootManifest, latest.Id)) ?? rootManifest;
     }
 
     private static bool IsSelected(RestoreOptions options, BackupManifestItem item)

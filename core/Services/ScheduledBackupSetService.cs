@@ -32,7 +32,15 @@ public static class ScheduledBackupSetService
     /// </summary>
     public static BackupManifest? BuildRestoreManifest(string backupRoot, string restorePointId)
     {
-        List<ScheduledSnapshot> snapshots = GetCompletedSnapshots(RestoreEngine.ReadManifest(backupRoot));
+        return BuildRestoreManifest(backupRoot, RestoreEngine.ReadManifest(backupRoot), restorePointId);
+    }
+
+    /// <summary>
+    /// The same, from a root manifest the caller has already read.
+    /// </summary>
+    internal static BackupManifest? BuildRestoreManifest(string backupRoot, BackupManifest rootManifest, string restorePointId)
+    {
+        List<ScheduledSnapshot> snapshots = GetCompletedSnapshots(rootManifest);
         ScheduledSnapshot? point = snapshots.FirstOrDefault(snapshot => snapshot.Id.Equals(restorePointId, StringComparison.OrdinalIgnoreCase));
         if (point is null)
         {
@@ -70,7 +78,7 @@ public static class ScheduledBackupSetService
         return manifest;
     }
 
-    private static List<ScheduledSnapshot> GetCompletedSnapshots(BackupManifest rootManifest)
+    internal static List<ScheduledSnapshot> GetCompletedSnapshots(BackupManifest rootManifest)
     {
         return rootManifest.ScheduledSet?.Snapshots.Where(snapshot => snapshot.Completed).ToList() ?? [];
     }
