@@ -232,8 +232,7 @@ public partial class RestoreWindow : Window
             return;
         }
 
-        IReadOnlyList<ScheduledRestorePoint> restorePoints;
-        restorePoints = ScheduledBackupSetService.GetRestorePoints(_viewModel.BackupRoot);
+        IReadOnlyList<ScheduledRestorePoint> restorePoints = ScheduledBackupSetService.GetRestorePoints(_viewModel.BackupRoot);
         if (restorePoints.Count == 0)
         {
             RestorePointRow.Visibility = Visibility.Collapsed;
